@@ -126,7 +126,7 @@ public class MultiplayerTestManager : MonoBehaviour
         // Update server URL
         if (networkManager != null)
         {
-            networkManager.serverAddress = serverUrlInput.text;
+            networkManager.SetServerUrl(serverUrlInput.text);
         }
         
         // Login via SkaffaCity network manager
